@@ -1,0 +1,6 @@
+namespace MocraEngine.Application.Update;
+
+public interface IApplicationVersionProvider
+{
+    Version CurrentVersion { get; }
+}

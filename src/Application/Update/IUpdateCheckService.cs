@@ -1,0 +1,6 @@
+namespace MocraEngine.Application.Update;
+
+public interface IUpdateCheckService
+{
+    Task<UpdateCheckResult> CheckForUpdatesAsync(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,8 @@
+namespace MocraEngine.Application.Update;
+
+public enum UpdateCheckOutcome
+{
+    Failed,
+    UpToDate,
+    UpdateAvailable
+}

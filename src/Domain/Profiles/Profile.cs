@@ -1,0 +1,3 @@
+namespace MocraEngine.Domain.Profiles;
+
+public sealed record Profile(ProfileId Id, string Name);

@@ -1,0 +1,13 @@
+namespace MocraEngine.Infrastructure.Persistence.Paths;
+
+/// <summary>
+/// Resolves where the persistence files live.
+/// </summary>
+public interface IPersistencePathProvider
+{
+    string GetBaseDirectory();
+
+    string GetProfilesFilePath();
+
+    string GetSettingsFilePath();
+}
