@@ -20,12 +20,12 @@ using var settingsRepository = new JsonAppSettingsRepository(paths, loggerFactor
 using var profileRepository = new JsonProfileRepository(paths, loggerFactory.CreateLogger<JsonProfileRepository>());
 
 var settings = await settingsRepository.LoadSettingsAsync();
-Console.WriteLine($"Active profile: {settings.ActiveProfileId}");
+Console.WriteLine($"Active profile: {settings.ActiveProfileId.Value}");
 var profiles = await profileRepository.LoadProfilesAsync();
 Console.WriteLine($"Profiles ({profiles.Profiles.Count}):");
 foreach (var profile in profiles.Profiles)
 {
-    Console.WriteLine($"  {profile.Id}  {profile.Name}");
+    Console.WriteLine($"  {profile.Id.Value}  {profile.Name}");
 }
 
 await settingsRepository.SaveSettingsAsync(settings);

@@ -19,6 +19,4 @@ public readonly record struct ProfileId
     public Guid Value { get; }
 
     public static ProfileId New() => new(Guid.NewGuid());
-
-    public override string ToString() => Value.ToString();
 }
