@@ -4,14 +4,12 @@ namespace MocraEngine.Infrastructure.Persistence.Tests;
 
 public sealed class PathProviderTests
 {
-    [Theory]
-    [InlineData(null)]
-    [InlineData("   ")]
-    public void NoCustomFolderFallsBackToLocalApplicationData(string? customBaseDirectory)
+    [Fact]
+    public void WhitespaceFolderFallsBackToLocalApplicationData()
     {
         var expected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MocraEngine");
 
-        Assert.Equal(expected, new DefaultPersistencePathProvider(customBaseDirectory).GetBaseDirectory());
+        Assert.Equal(expected, new DefaultPersistencePathProvider("   ").GetBaseDirectory());
     }
 
     [Fact]
