@@ -36,6 +36,7 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
     /// this instance is skipped.
     /// </summary>
     private bool _isBlockedByFutureSchema;
+    private int _futureSchemaVersion;
 
     public JsonAppSettingsRepository(
         IPersistencePathProvider pathProvider,
@@ -70,7 +71,7 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
             {
                 bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // The file is left in place when it cannot be read. Only content that was read and
                 // found bad is moved aside.
@@ -106,7 +107,8 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
                 if (root.ValueKind != JsonValueKind.Object ||
                     !root.TryGetProperty("schemaVersion", out var versionElement) ||
                     versionElement.ValueKind != JsonValueKind.Number ||
-                    versionElement.GetInt32() <= 0)
+                    !versionElement.TryGetInt32(out var parsedVersion) ||
+                    parsedVersion <= 0)
                 {
                     BackupUnversionedFile(filePath);
                     return SettingsEnvelope.CreateDefault(ProfileId.New());
@@ -118,6 +120,7 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
                 if (schemaVersion > 1)
                 {
                     _isBlockedByFutureSchema = true;
+                    _futureSchemaVersion = schemaVersion;
                     PersistenceLogger.LogFutureSchemaBlocked(_logger, schemaVersion, filePath);
                     return SettingsEnvelope.CreateDefault(ProfileId.New());
                 }
@@ -161,11 +164,12 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
         // skipped.
         if (_isBlockedByFutureSchema)
         {
-            PersistenceLogger.LogFutureSchemaBlocked(_logger, 999, _pathProvider.GetSettingsFilePath());
+            PersistenceLogger.LogFutureSchemaBlocked(_logger, _futureSchemaVersion, _pathProvider.GetSettingsFilePath());
             return;
         }
 
         await _semaphore.WaitAsync(ct).ConfigureAwait(false);
+        string? tempPath = null;
         try
         {
             var targetPath = _pathProvider.GetSettingsFilePath();
@@ -182,7 +186,7 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
             // A unique name in the target's own folder, such as "settings.json.tmp." followed by
             // 32 hex digits. Concurrent saves do not share a temp file, and the move stays a
             // rename within one directory.
-            var tempPath = $"{targetPath}.tmp.{Guid.NewGuid().ToString("N")}";
+            tempPath = $"{targetPath}.tmp.{Guid.NewGuid().ToString("N")}";
             await using (var stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
             {
                 await JsonSerializer.SerializeAsync(stream, dto, PersistenceSerializationOptions.Default, ct).ConfigureAwait(false);
@@ -208,6 +212,11 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
         }
         catch (Exception ex)
         {
+            if (tempPath != null)
+            {
+                File.Delete(tempPath);
+            }
+
             // Unlike loads, save failures are logged and then rethrown to the caller.
             PersistenceLogger.LogSaveFailed(_logger, _pathProvider.GetSettingsFilePath(), ex.Message, ex);
             throw;

@@ -33,6 +33,7 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
     /// lifetime of this instance.
     /// </summary>
     private bool _isBlockedByFutureSchema;
+    private int _futureSchemaVersion;
 
     public JsonProfileRepository(
         IPersistencePathProvider pathProvider,
@@ -48,8 +49,8 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
     }
 
     /// <summary>
-    /// Every failure path returns defaults instead of throwing. Only a missing file returns
-    /// defaults without logging.
+    /// Every failure path but cancellation returns defaults instead of throwing. Only a missing
+    /// file returns defaults without logging.
     /// </summary>
     public async Task<ProfilesEnvelope> LoadProfilesAsync(CancellationToken ct = default)
     {
@@ -69,7 +70,7 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
             {
                 bytes = await File.ReadAllBytesAsync(filePath, ct).ConfigureAwait(false);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A read failure leaves the file where it is. Only content read and found bad is
                 // moved aside.
@@ -104,7 +105,8 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
                 if (root.ValueKind != JsonValueKind.Object ||
                     !root.TryGetProperty("schemaVersion", out var versionElement) ||
                     versionElement.ValueKind != JsonValueKind.Number ||
-                    versionElement.GetInt32() <= 0)
+                    !versionElement.TryGetInt32(out var parsedVersion) ||
+                    parsedVersion <= 0)
                 {
                     BackupUnversionedFile(filePath);
                     return ProfilesEnvelope.CreateDefault();
@@ -116,6 +118,7 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
                 if (schemaVersion > 1)
                 {
                     _isBlockedByFutureSchema = true;
+                    _futureSchemaVersion = schemaVersion;
                     PersistenceLogger.LogFutureSchemaBlocked(_logger, schemaVersion, filePath);
                     return ProfilesEnvelope.CreateDefault();
                 }
@@ -157,11 +160,12 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
         // Skipped silently. The caller gets no exception and cannot tell that nothing was written.
         if (_isBlockedByFutureSchema)
         {
-            PersistenceLogger.LogFutureSchemaBlocked(_logger, 999, _pathProvider.GetProfilesFilePath());
+            PersistenceLogger.LogFutureSchemaBlocked(_logger, _futureSchemaVersion, _pathProvider.GetProfilesFilePath());
             return;
         }
 
         await _semaphore.WaitAsync(ct).ConfigureAwait(false);
+        string? tempPath = null;
         try
         {
             var targetPath = _pathProvider.GetProfilesFilePath();
@@ -175,7 +179,7 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
 
             // The temp file sits beside the target, so the final move is a rename in one
             // directory. A new GUID keeps each save's temp file distinct.
-            var tempPath = $"{targetPath}.tmp.{Guid.NewGuid().ToString("N")}";
+            tempPath = $"{targetPath}.tmp.{Guid.NewGuid().ToString("N")}";
             await using (var stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, useAsync: true))
             {
                 await JsonSerializer.SerializeAsync(stream, dto, PersistenceSerializationOptions.Default, ct).ConfigureAwait(false);
@@ -198,6 +202,11 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
         }
         catch (Exception ex)
         {
+            if (tempPath != null)
+            {
+                File.Delete(tempPath);
+            }
+
             // Logged and rethrown, so save errors reach the caller, unlike load errors.
             PersistenceLogger.LogSaveFailed(_logger, _pathProvider.GetProfilesFilePath(), ex.Message, ex);
             throw;

@@ -47,10 +47,12 @@ public sealed class RepositoryTests : IDisposable
     [InlineData("settings", "{ \"schemaVersion\": 1,", "corrupt")]
     [InlineData("settings", "{ \"activeProfileId\": \"6a1f3c52-8a43-4f0e-9d3b-2f4f7d5a9e10\" }", "unversioned")]
     [InlineData("settings", "{ \"schemaVersion\": 1, \"activeProfileId\": \"" + EmptyGuid + "\" }", "corrupt")]
+    [InlineData("settings", "{ \"schemaVersion\": 1.5, \"activeProfileId\": \"6a1f3c52-8a43-4f0e-9d3b-2f4f7d5a9e10\" }", "unversioned")]
     [InlineData("profiles", "", "corrupt")]
     [InlineData("profiles", "[ 1, 2", "corrupt")]
     [InlineData("profiles", "[ { \"id\": \"6a1f3c52-8a43-4f0e-9d3b-2f4f7d5a9e10\" } ]", "unversioned")]
     [InlineData("profiles", "{ \"schemaVersion\": 1, \"profiles\": [ { \"name\": \"No id\" } ] }", "corrupt")]
+    [InlineData("profiles", "{ \"schemaVersion\": 5000000000, \"profiles\": [] }", "unversioned")]
     public async Task BadFileIsMovedAsideAndDefaultsAreReturned(string kind, string content, string suffix)
     {
         var path = WriteFile(kind, content);
@@ -77,6 +79,22 @@ public sealed class RepositoryTests : IDisposable
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
     }
 
+    [Theory]
+    [InlineData("settings")]
+    [InlineData("profiles")]
+    public async Task LoadCancelledWhileReadingThrowsAndLeavesTheFile(string kind)
+    {
+        var path = WriteFile(kind, "{ \"schemaVersion\": 1 }");
+        using var cancellation = new CancellationTokenSource();
+        var paths = new CancellingPathProvider(_paths, cancellation);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => kind == "settings"
+            ? new JsonAppSettingsRepository(paths).LoadSettingsAsync(cancellation.Token)
+            : new JsonProfileRepository(paths).LoadProfilesAsync(cancellation.Token));
+
+        Assert.True(File.Exists(path));
+    }
+
     private string WriteFile(string kind, string content)
     {
         var path = kind == "settings" ? _paths.GetSettingsFilePath() : _paths.GetProfilesFilePath();
@@ -100,5 +118,25 @@ public sealed class RepositoryTests : IDisposable
         var profiles = new JsonProfileRepository(_paths);
         Assert.Empty((await profiles.LoadProfilesAsync()).Profiles);
         return () => profiles.SaveProfilesAsync(new ProfilesEnvelope([new Profile(ProfileId.New(), "Other")]));
+    }
+
+    /// <summary>
+    /// Cancels the token when a file path is asked for, which the repositories do after taking
+    /// their lock and before reading.
+    /// </summary>
+    private sealed class CancellingPathProvider(IPersistencePathProvider inner, CancellationTokenSource cancellation)
+        : IPersistencePathProvider
+    {
+        public string GetBaseDirectory() => inner.GetBaseDirectory();
+
+        public string GetProfilesFilePath() => Cancel(inner.GetProfilesFilePath());
+
+        public string GetSettingsFilePath() => Cancel(inner.GetSettingsFilePath());
+
+        private string Cancel(string path)
+        {
+            cancellation.Cancel();
+            return path;
+        }
     }
 }
