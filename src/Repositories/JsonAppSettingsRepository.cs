@@ -107,14 +107,13 @@ public sealed class JsonAppSettingsRepository : IAppSettingsRepository, IDisposa
                 if (root.ValueKind != JsonValueKind.Object ||
                     !root.TryGetProperty("schemaVersion", out var versionElement) ||
                     versionElement.ValueKind != JsonValueKind.Number ||
-                    !versionElement.TryGetInt32(out var parsedVersion) ||
-                    parsedVersion <= 0)
+                    !versionElement.TryGetInt32(out var schemaVersion) ||
+                    schemaVersion <= 0)
                 {
                     BackupUnversionedFile(filePath);
                     return SettingsEnvelope.CreateDefault(ProfileId.New());
                 }
 
-                var schemaVersion = versionElement.GetInt32();
                 // Only version 1 is understood. A newer file is left untouched, and the defaults
                 // returned are never written over it.
                 if (schemaVersion > 1)

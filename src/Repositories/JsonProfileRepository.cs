@@ -105,14 +105,13 @@ public sealed class JsonProfileRepository : IProfileRepository, IDisposable
                 if (root.ValueKind != JsonValueKind.Object ||
                     !root.TryGetProperty("schemaVersion", out var versionElement) ||
                     versionElement.ValueKind != JsonValueKind.Number ||
-                    !versionElement.TryGetInt32(out var parsedVersion) ||
-                    parsedVersion <= 0)
+                    !versionElement.TryGetInt32(out var schemaVersion) ||
+                    schemaVersion <= 0)
                 {
                     BackupUnversionedFile(filePath);
                     return ProfilesEnvelope.CreateDefault();
                 }
 
-                var schemaVersion = versionElement.GetInt32();
                 // Any version above 1 leaves the file untouched and blocks all later saves from
                 // this instance.
                 if (schemaVersion > 1)
